@@ -1,0 +1,16 @@
+namespace QuaneRa;
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main(string[] args)
+    {
+        ApplicationConfiguration.Initialize();
+        // Arguments are "--preview name [mode] [seconds]"; "--updated" may appear anywhere.
+        string? preview = args.Length >= 2 && args[0] == "--preview" ? args[1] : null;
+        bool updated = args.Contains("--updated");
+        string mode = args.Length >= 3 ? args[2] : "ready";
+        string? seconds = preview is null || args.Length < 4 ? null : args[3];
+        Application.Run(new LauncherWindow(preview, mode, seconds, updated));
+    }
+}
