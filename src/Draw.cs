@@ -50,8 +50,9 @@ internal static class Draw
 		return format;
 	}
 
-	/// <summary>The metric every line box on the launcher is built from: one font's own line height.</summary>
-	public static float LineHeight(Font font) => font.GetHeight(measure);
+	/// <summary>The metric every line box on the launcher is built from: one font's own line height,
+	/// in whole pixels, because libgdiplus lays each line out that tall and drops one that does not fit.</summary>
+	public static float LineHeight(Font font) => MathF.Ceiling(font.GetHeight(measure));
 
 	public static SizeF Measure(string text, Font font, float width = 100000, bool wrap = false)
 	{
@@ -136,7 +137,7 @@ internal static class Draw
 					line = "";
 					// All remaining words, the current one included, are joined onto the last line
 					// before it is cut to fit.
-					lines[^1] = Ellipsis(lines[^1] + " " + string.Join(' ', words[w..]), font, width);
+					lines[^1] = Ellipsis(lines[^1] + " " + string.Join(' ', words.Skip(w)), font, width);
 					return lines;
 				}
 			}

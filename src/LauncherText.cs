@@ -59,7 +59,10 @@ static class LauncherText
         if (english.Count == 0) english = Read("lg_english");
         current = id == "lg_english" ? english : Read(id);
         Language = id;
-        Culture = CultureInfo.GetCultureInfo(Languages.First(l => l.Id == id).Culture);
+        string culture = Languages.First(l => l.Id == id).Culture;
+        // Mono knows no es-419, so a region it lacks falls back to the language alone.
+        try { Culture = CultureInfo.GetCultureInfo(culture); }
+        catch (CultureNotFoundException) { Culture = CultureInfo.GetCultureInfo(culture.Split('-')[0]); }
     }
 
     /// <summary>The shared file, then Windows, then English.</summary>

@@ -90,6 +90,12 @@ internal sealed class LauncherWindow : Form
     [DllImport("user32.dll")]
     private static extern IntPtr SendMessage(IntPtr window, uint message, IntPtr wParam, IntPtr lParam);
 
+    /// <summary>Mono's Windows Forms has no DeviceDpi, so the window's own Graphics tells its DPI.</summary>
+    private float Dpi { get { using Graphics graphics = CreateGraphics(); return graphics.DpiX; } }
+
+    /// <summary>The running QuaneRa.exe; under Mono, Environment.ProcessPath is mono's own binary.</summary>
+    private static string? LauncherPath => Assembly.GetEntryAssembly()?.Location;
+
     public LauncherWindow(string? previewPath = null, string previewState = "ready",
         string? previewLanguage = null, bool restarted = false)
     {
@@ -111,7 +117,7 @@ internal sealed class LauncherWindow : Form
         MaximizeBox = false;
         StartPosition = FormStartPosition.CenterScreen;
         Font = Fonts.Grenze(10);
-        Ui.SetScale(DeviceDpi / 96f);
+        Ui.SetScale(Dpi / 96f);
         ClientSize = new Size(Ui.S(1280) + 2, Ui.S(720) + 2);
 
         using (Stream iconStream = Resource("Telredor.ico"))
@@ -229,7 +235,7 @@ internal sealed class LauncherWindow : Form
                 return;
             }
             Task newsTask = RefreshNews();
-            _ = Environment.ProcessPath is { } launcherPath ? SelfUpdate.RemoveOldAsync(launcherPath) : Task.CompletedTask;
+            _ = LauncherPath is { } launcherPath ? SelfUpdate.RemoveOldAsync(launcherPath) : Task.CompletedTask;
             // The launcher updates itself before the game installer is created. News loads in
             // parallel and is awaited last, so a slow feed does not delay either update.
             if (await UpdateLauncher()) return;
@@ -296,7 +302,7 @@ internal sealed class LauncherWindow : Form
     private void FitToScreen(float forcedShrink = 0)
     {
         Rectangle work = Screen.FromControl(this).WorkingArea;
-        float ratio = DeviceDpi / 96f;
+        float ratio = Dpi / 96f;
         float shrink = forcedShrink > 0 ? forcedShrink
             : Math.Min(1, Math.Min((work.Width - 32f) / (1280 * ratio + 2), (work.Height - 32f) / (720 * ratio + 2)));
         Ui.SetScale(ratio * shrink);
@@ -411,8 +417,8 @@ internal sealed class LauncherWindow : Form
     {
         play.Primary = Words("primary");
         // Priority: a running game wins, then a disabled button, then the pause look while busy.
-        play.Look = gameRunning ? PrimaryLook.Running : !primaryEnabled ? PrimaryLook.Muted
-            : busy ? PrimaryLook.Pause : PrimaryLook.Go;
+        play.Look = gameRunning ? PrimaryLook.Running : !primaryEnabled ? PrimaryLook.Disabled
+            : busy ? PrimaryLook.Pause : PrimaryLook.Lit;
         play.AltVisible = installedVisible;
         play.AltEnabled = installedEnabled;
         play.AccessibleName = play.Primary;
@@ -510,7 +516,7 @@ internal sealed class LauncherWindow : Form
         // Releases the mouse capture and sends WM_NCLBUTTONDOWN with HTCAPTION. Windows then moves
         // the borderless window as if its title bar were dragged.
         ReleaseCapture();
-        SendMessage(Handle, 0xA1, 2, IntPtr.Zero);
+        SendMessage(Handle, 0xA1, (IntPtr)2, IntPtr.Zero);
     }
 
     private void LayoutUi()
@@ -713,7 +719,7 @@ internal sealed class LauncherWindow : Form
         syncing = false;
         // Article dates must be exactly yyyy-MM-dd, or ParseExact throws. They are shown in the
         // current language's culture.
-        string date = DateOnly.ParseExact(entry.Date, "yyyy-MM-dd").ToString("dd MMM yyyy", LauncherText.Culture);
+        string date = DateTime.ParseExact(entry.Date, "yyyy-MM-dd", CultureInfo.InvariantCulture).ToString("dd MMM yyyy", LauncherText.Culture);
         hero.Category = entry.Category;
         hero.Date = date;
         SayRaw("heroTitle", entry.Title);
@@ -868,7 +874,7 @@ internal sealed class LauncherWindow : Form
                 // ReleaseFormat.VersionOf gives the same value for it and for the running
                 // launcher. Any other release, or any error while checking, leaves this launcher
                 // running.
-                if (executables.Count != 1 || ReleaseFormat.VersionOf(executables[0]) != ReleaseFormat.VersionOf(Environment.ProcessPath))
+                if (executables.Count != 1 || ReleaseFormat.VersionOf(executables[0]) != ReleaseFormat.VersionOf(LauncherPath))
                     return false;
             }
             catch { return false; }
@@ -880,7 +886,7 @@ internal sealed class LauncherWindow : Form
                 // After the new launcher is installed, it is started and this window closes.
                 // Returning true tells the Shown handler to skip the game update entirely.
                 Installation installed = await Task.Run(() => updater.UpdateAsync(false, null, cancellation.Token));
-                Process.Start(new ProcessStartInfo(installed.Executable) { UseShellExecute = false });
+                Process.Start(new ProcessStartInfo(installed.Executable, "--updated") { UseShellExecute = false });
                 closing = true;
                 Close();
                 return true;
@@ -1053,6 +1059,8 @@ internal sealed class LauncherWindow : Form
     private async Task RenderPreview()
     {
         string state = previewState;
+        // The folder is made first, so a failure below can still write its .error.txt beside it.
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(previewPath!))!);
         if (state == "small") FitToScreen(0.75f);
         else if (state == "compact") FitToScreen(0.75f);
         using Stream changelog = Resource("changelogs.json");
@@ -1132,7 +1140,6 @@ internal sealed class LauncherWindow : Form
         LayoutUi();
         await Task.Delay(400);
         CheckLayout();
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(previewPath!))!);
         if (state == "video-live")
         {
             TopMost = true;
@@ -1157,11 +1164,14 @@ internal sealed class LauncherWindow : Form
         }
         else using (var bitmap = new Bitmap(ClientSize.Width, ClientSize.Height))
         {
-            DrawToBitmap(bitmap, new Rectangle(Point.Empty, ClientSize));
             using (Graphics graphics = Graphics.FromImage(bitmap))
             {
+                // Mono's DrawToBitmap paints no child controls, so each control paints itself.
+                Snapshot(this, graphics);
                 // Pixels outside the rounded window region are cleared to transparent, so the
                 // snapshot shows the real window shape.
+                // libgdiplus excludes nothing from an unbounded clip, so the clip is bounded first.
+                graphics.SetClip(ClientRectangle);
                 graphics.ExcludeClip(Region);
                 graphics.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
                 using var clear = new SolidBrush(Color.Transparent);
@@ -1170,12 +1180,34 @@ internal sealed class LauncherWindow : Form
             bitmap.Save(previewPath, System.Drawing.Imaging.ImageFormat.Png);
         }
         minimize.PerformClick();
+        // Under X11 the window manager minimizes the window a moment after the request.
+        await Task.Delay(500);
         if (WindowState != FormWindowState.Minimized) throw new InvalidOperationException("Custom minimize failed.");
         WindowState = FormWindowState.Normal;
         // Both flags are cleared before closing, or FormClosing would cancel the close.
         gameRunning = false;
         busy = false;
         close.PerformClick();
+    }
+
+    /// <summary>
+    /// Paints a control and then its visible children, each into a layer of its own laid over
+    /// it, bottom of the z-order first.
+    /// </summary>
+    private void Snapshot(Control control, Graphics graphics)
+    {
+        using (var paint = new PaintEventArgs(graphics, control.ClientRectangle))
+        {
+            // Transparent layers show what their parent already painted beneath them.
+            if (control.BackColor.A == 255) InvokePaintBackground(control, paint);
+            InvokePaint(control, paint);
+        }
+        foreach (Control child in control.Controls.Cast<Control>().Reverse().Where(c => c.Visible && c.Width > 0 && c.Height > 0))
+        {
+            using var layer = new Bitmap(child.Width, child.Height);
+            using (Graphics inner = Graphics.FromImage(layer)) Snapshot(child, inner);
+            graphics.DrawImageUnscaled(layer, child.Location);
+        }
     }
 
     /// <summary>

@@ -316,7 +316,7 @@ internal sealed class MediaView : Layer
       var linkWidth = Watch.Width;
 
       Draw.ShadowText(g, Caption, captionFont, Palette.White, new RectangleF(rect.X, Draw.CentreTop(captionFont, 14f, CaptionY + Ui.F(9f)),
-         rect.Width - (linkWidth > 0f ? linkWidth + Ui.F(12f) : 0f), Draw.LineHeight(captionFont)), alpha: 0.9);
+         rect.Width - (linkWidth > 0f ? linkWidth + Ui.F(12f) : 0f), Draw.LineHeight(captionFont)), strength: 0.9);
 
       if (linkWidth > 0f)
       {

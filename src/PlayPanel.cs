@@ -165,7 +165,7 @@ internal sealed class PlayPanel : Layer
 
     private bool IsEnabled(int index) => index switch
     {
-        0 => Look is PrimaryLook.Lit or PrimaryLook.Running,
+        0 => Look is PrimaryLook.Lit or PrimaryLook.Pause or PrimaryLook.Running,
         1 => AltVisible && AltEnabled,
         2 => true,
         _ => false
@@ -399,8 +399,8 @@ internal sealed class PlayPanel : Layer
         // head, so the head can spill past the track.
         g.SetClip(path, CombineMode.Intersect);
         // Bronze -> gold at 70% -> cream, held at 55% while the bar is static.
-        var heat = Bar == BarLook.Static ? 0.55 : 1;
-        if (Bar != BarLook.Static)
+        var heat = Bar == BarLook.Calm ? 0.55 : 1;
+        if (Bar != BarLook.Calm)
         {
             using var glow = new SolidBrush(Draw.A(Palette.Gold, 0.25));
             g.FillRectangle(glow, RectangleF.Inflate(beam, 0, Ui.F(2)));
@@ -432,7 +432,7 @@ internal sealed class PlayPanel : Layer
         }
         g.Clip = display;
 
-        if (Bar is BarLook.Surveyor or BarLook.Sweep)
+        if (Bar is BarLook.Active or BarLook.Sweep)
         {
             // The instrument's head riding the beam's leading edge.
             var head = new RectangleF(beam.Right - Ui.F(9), track.Y - Ui.F(3), Ui.F(18), track.Height + Ui.F(6));
@@ -734,8 +734,8 @@ internal sealed class PlayPanel : Layer
         var worst = float.MaxValue;
         for (var i = 1; i < words.Length; i++)
         {
-            var a = string.Join(' ', words[..i]);
-            var b = string.Join(' ', words[i..]);
+            var a = string.Join(' ', words.Take(i));
+            var b = string.Join(' ', words.Skip(i));
             var height = Math.Max(Draw.SpacedWidth(a, font, em), Draw.SpacedWidth(b, font, em));
             // Keeps the split whose wider row is narrowest; strict < keeps the earliest on a tie.
             if (height < worst) (worst, first, second) = (height, a, b);

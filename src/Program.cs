@@ -14,3 +14,13 @@ internal static class Program
         Application.Run(new LauncherWindow(preview, mode, seconds, updated));
     }
 }
+
+/// <summary>What the Windows Forms SDK generates for .NET 6 and later, written out for net48.</summary>
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+    }
+}
