@@ -45,14 +45,16 @@ internal static class Draw
 		// stays on one line.
 		format.FormatFlags |= StringFormatFlags.MeasureTrailingSpaces | (wrap ? StringFormatFlags.LineLimit : StringFormatFlags.NoWrap);
 		format.Trimming = StringTrimming.EllipsisCharacter;
+		// libgdiplus lays a line out taller than the font's height and drops one that its box cannot
+		// hold whole, so an unwrapped line is clipped to its box instead.
+		if (!wrap) format.FormatFlags &= ~(StringFormatFlags.LineLimit | StringFormatFlags.NoClip);
 		format.Alignment = h;
 		format.LineAlignment = v;
 		return format;
 	}
 
-	/// <summary>The metric every line box on the launcher is built from: one font's own line height,
-	/// in whole pixels, because libgdiplus lays each line out that tall and drops one that does not fit.</summary>
-	public static float LineHeight(Font font) => MathF.Ceiling(font.GetHeight(measure));
+	/// <summary>The metric every line box on the launcher is built from: one font's own line height.</summary>
+	public static float LineHeight(Font font) => font.GetHeight(measure);
 
 	public static SizeF Measure(string text, Font font, float width = 100000, bool wrap = false)
 	{

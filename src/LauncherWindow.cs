@@ -757,7 +757,8 @@ internal sealed class LauncherWindow : Form
         // Links that LauncherNews.SafeWebLink rejects are ignored, and preview runs never open a
         // browser.
         if (!LauncherNews.SafeWebLink(uri) || previewPath is not null) return;
-        try { Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true }); }
+        // Mono's shell-execute never hands an address on to xdg-open, so there it is started by name.
+        try { Process.Start(Type.GetType("Mono.Runtime") is null ? new ProcessStartInfo(uri) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", uri)); }
         catch (Exception error)
         {
             MessageBox.Show(this, error.Message, LauncherText.T("link_error_title"),

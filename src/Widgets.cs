@@ -93,6 +93,8 @@ internal sealed class GearMenu : ToolStripDropDown
         // anchor's top.
         Point at = owner.PointToScreen(new Point((int)(anchor.Right - size.Width), (int)(anchor.Y - Ui.F(12) - size.Height)));
         Show(at);
+        // Mono's host centres the panel while the host is still empty, leaving it half a panel up.
+        panel.Location = Point.Empty;
         using GraphicsPath p = RoundedShape.Create(new RectangleF(0, 0, Width, Height), Ui.F(8));
         Region = new Region(p);
     }

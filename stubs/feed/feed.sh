@@ -4,7 +4,7 @@
 # serving what publish.py lays out. Certificates, the served folder and the pid file live in the
 # state folder ($QUANERA_FEED_STATE, /tmp/quanera-feed unless set), never in the repository.
 #   feed.sh up                   hosts line, certificates, trust, base content if none, server (idempotent)
-#   feed.sh down                 stops the server
+#   feed.sh down                 stops the server; the start command leaves it down until the next up
 #   feed.sh publish game         the stand-in game (stubs/game) 1.0.0 with generated data, and the news
 #   feed.sh publish next         the next game release: a file changed, one dropped, one added
 #   feed.sh publish launcher [V] the launcher built as version V (0.7.2 unless given)
@@ -51,6 +51,7 @@ case "${1:-}" in
   up)
     grep -q '[[:space:]]telredor\.example\b' /etc/hosts || echo '127.0.0.1 telredor.example' >>/etc/hosts
     mkdir -p "$state"
+    rm -f "$state/stopped"
     certificates
     cert-sync --quiet --user "$state/ca.crt" >/dev/null
     [ -f "$www/patcher/game/manifest.json" ] || publish game
@@ -69,7 +70,8 @@ EOF
     exit 1 ;;
   down)
     if running; then kill "$(cat "$state/server.pid")"; fi
-    rm -f "$state/server.pid" ;;
+    rm -f "$state/server.pid"
+    mkdir -p "$state" && touch "$state/stopped" ;;
   publish) shift; publish "$@" ;;
   *) sed -n '2,12p' "$0" >&2; exit 2 ;;
 esac
