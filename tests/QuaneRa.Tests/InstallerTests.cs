@@ -180,6 +180,19 @@ public sealed class InstallerTests : IDisposable
         await Assert.ThrowsAsync<TimeoutException>(() => installer.UpdateAsync(false, null, CancellationToken.None));
     }
 
+    [Fact]
+    public void NothingIsWrittenThroughALinkedFolder()
+    {
+        string outside = Path.Combine(feed.Folder, "outside"), linked = Path.Combine(feed.Folder, "linked");
+        Directory.CreateDirectory(outside);
+        using (var link = System.Diagnostics.Process.Start("ln", $"-s \"{outside}\" \"{linked}\"")) link.WaitForExit();
+
+        // Not an IOException, so the window's log and the caches let it through rather than swallow it.
+        Assert.Throws<InvalidDataException>(() => ReleaseFormat.AtomicWrite(Path.Combine(linked, "launcher.log"), [1]));
+        Assert.Empty(Directory.GetFiles(outside));
+        ReleaseFormat.AtomicWrite(Path.Combine(outside, "launcher.log"), [1]);
+    }
+
     /// <summary>Reports on the installer's own thread, so a test can pause at an exact point.</summary>
     private sealed class Reports(Action<UpdateProgress> report) : IProgress<UpdateProgress>
     {
