@@ -311,8 +311,7 @@ internal static class Badge
         }
         CultureInfo culture = LauncherText.Culture;
         Font dayFont = Ui.Font(20), monthFont = Ui.Font(10);
-        // Both lines are drawn at a point, centred by their own measured widths, so no line box can
-        // drop them.
+        // Both lines are centred by their own spaced widths.
         string number = day.Day.ToString(culture);
         Draw.Spaced(g, number, dayFont, strong ? Palette.White : Palette.Body,
                     box.X + (box.Width - Draw.SpacedWidth(number, dayFont, 0.02f)) / 2,
