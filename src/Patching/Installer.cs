@@ -133,7 +133,7 @@ public sealed class Installer : IDisposable
         Directory.CreateDirectory(record);
         ReleaseFormat.AtomicWrite(RecordManifest, release.Bytes);
         ReleaseFormat.AtomicWrite(RecordSignature, release.Signature);
-        Clean(true);
+        Clean(false);
         progress?.Report(new UpdateProgress { Phase = UpdatePhase.UpToDate, CompletedBytes = total, TotalBytes = total });
         return new Installation(root, release.Manifest);
     }
@@ -151,14 +151,14 @@ public sealed class Installer : IDisposable
     }
 
     /// <summary>
-    /// Removes unfinished downloads; with partials also the whole staged files that a resume
-    /// would have reused.
+    /// Removes the staging folder; with partials only the unfinished downloads, keeping the whole
+    /// staged files that a retry reuses.
     /// </summary>
     public void Clean(bool partials)
     {
         ReleaseFormat.AssertNoLinks(staging);
         if (!Directory.Exists(staging)) return;
-        if (partials) Directory.Delete(staging, true);
+        if (!partials) Directory.Delete(staging, true);
         else foreach (string part in Directory.GetFiles(staging, "*.part")) File.Delete(part);
     }
 

@@ -20,7 +20,8 @@ void *AddFontMemResourceEx(void *font, uint32_t length, void *reserved, uint32_t
     return 0;
 }
 
-/* user32: the title-bar drag has no window manager to hand off to here. */
+/* user32: on Windows these move the window on a title-bar drag; here they do nothing, so
+ * dragging the window does not move it. */
 int ReleaseCapture(void) { return 0; }
 
 intptr_t SendMessage(void *window, uint32_t message, intptr_t wparam, intptr_t lparam)

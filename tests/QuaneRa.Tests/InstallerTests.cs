@@ -82,6 +82,29 @@ public sealed class InstallerTests : IDisposable
     }
 
     [Fact]
+    public async Task AFailureKeepsWholeStagedFilesSoRetryFetchesOnlyTheRest()
+    {
+        feed.Publish(1, "1.0.0", First());
+        using Installer installer = feed.Installer();
+        // data/sounds.pak, fetched last, never answers once its partial file is made.
+        feed.Stalled = "/patcher/game/files/" + Loopback.Hash(sounds);
+        installer.RequestTimeout = TimeSpan.FromMilliseconds(300);
+        await Assert.ThrowsAsync<TimeoutException>(() => installer.UpdateAsync(false, null, CancellationToken.None));
+
+        installer.Clean(true);
+        string staging = Path.Combine(feed.Root, ".release", "staging");
+        Assert.Equal(new[] { Loopback.Hash(game), Loopback.Hash(world) }.OrderBy(h => h),
+            Directory.GetFiles(staging).Select(Path.GetFileName).OrderBy(h => h));
+        feed.Stalled = null;
+        await installer.UpdateAsync(false, null, CancellationToken.None);
+
+        Assert.Equal(1, feed.Fetches(world));
+        Assert.Equal(2, feed.Fetches(sounds));
+        Assert.Equal(sounds, File.ReadAllBytes(Installed("data/sounds.pak")));
+        Assert.False(Directory.Exists(staging));
+    }
+
+    [Fact]
     public async Task RepairFindsAFileChangedAtTheSameSizeAndReplacesIt()
     {
         feed.Publish(1, "1.0.0", First());
