@@ -95,7 +95,6 @@ public static class LauncherNews
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(cachePath))!);
-                ReleaseFormat.AssertNoLinks(cachePath);
                 ReleaseFormat.AtomicWrite(cachePath, bytes);
             }
             // The fresh articles still show; the next offline start has the older cache, or none.
