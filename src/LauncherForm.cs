@@ -123,7 +123,7 @@ internal sealed class LauncherCanvas : Control
             (0, 0.96), (bar / Ui.F(140), 0.84), (1, 0));
         if (!newsView)
         {
-            // Login: readable panel over the left 58%.
+            // Login: readable panel over the right 58%, behind the hero and the play panel.
             Band(g, new RectangleF(0, 0, w, h), right: true, scrim,
                 (0, 0.92), (0.30f, 0.70), (0.58f, 0),
                 (1, 0));
@@ -251,6 +251,7 @@ internal sealed class VideoPlayer : IDisposable
         // A call made while an earlier one is still awaiting is dropped, not queued.
         if (starting) return;
         starting = true;
+        bool fresh = view is null;
         try
         {
             // The environment, settings, page file and handlers are set up only once; later calls
@@ -317,6 +318,9 @@ internal sealed class VideoPlayer : IDisposable
             // instead.
             LastError = ex;
             Stop();
+            // A view this call made is dropped, so the next play sets it up again rather than
+            // skipping a setup that may have stopped half way.
+            if (fresh) Dispose();
             Fallback?.Invoke(videoId);
         }
         finally { starting = false; }

@@ -871,11 +871,12 @@ internal sealed class LauncherWindow : Form
             {
                 VerifiedRelease release = await Task.Run(() => updater.LatestAsync(check.Token));
                 IReadOnlyList<string> executables = new ReleaseFormat(release.Manifest).Executables.ToArray();
-                // The update is installed only when the release lists exactly one executable and
+                // The update is installed only when the release lists exactly one executable,
                 // ReleaseFormat.VersionOf gives the same value for it and for the running
-                // launcher. Any other release, or any error while checking, leaves this launcher
-                // running.
-                if (executables.Count != 1 || ReleaseFormat.VersionOf(executables[0]) != ReleaseFormat.VersionOf(LauncherPath))
+                // launcher, and its version is not the running one's. Any other release, or any
+                // error while checking, leaves this launcher running.
+                if (executables.Count != 1 || ReleaseFormat.VersionOf(executables[0]) != ReleaseFormat.VersionOf(LauncherPath)
+                    || release.Manifest.Release.Version == launcherVersion)
                     return false;
             }
             catch { return false; }
@@ -884,16 +885,23 @@ internal sealed class LauncherWindow : Form
                 Say("status", "status_launcher");
                 Say("detail", "detail_launcher", launcherVersion);
                 cancellation = new CancellationTokenSource();
-                // After the new launcher is installed, it is started and this window closes.
+                // Busy, so closing meanwhile is a request that cancels the install first.
+                busy = true;
+                // After the new launcher is installed, it is started, unless closing was asked for
+                // meanwhile, and this window closes.
                 // Returning true tells the Shown handler to skip the game update entirely.
                 Installation installed = await Task.Run(() => updater.UpdateAsync(false, null, cancellation.Token));
-                Process.Start(new ProcessStartInfo(installed.Executable, "--updated") { UseShellExecute = false });
+                busy = false;
+                if (!closing) Process.Start(new ProcessStartInfo(installed.Executable, "--updated") { UseShellExecute = false });
                 closing = true;
                 Close();
                 return true;
             }
             catch (Exception error)
             {
+                busy = false;
+                // Closing asked for during the install: the window closes once it has stopped.
+                if (closing) { Close(); return true; }
                 Log(error.ToString());
                 // After a restart, a failed self-update is shown as unavailable. On a first run it
                 // falls back to the normal checking text, and the game update goes ahead.

@@ -275,7 +275,7 @@ internal sealed class MediaView : Layer
 
       using var outer = RoundedShape.Create(rect, corner);
       // The clip is saved so the border and disc after it can draw outside the rounded frame.
-      var clipBefore = g.Clip;
+      using var clipBefore = g.Clip;
 
       g.SetClip(outer, CombineMode.Intersect);
 
@@ -391,7 +391,7 @@ internal sealed class MediaView : Layer
       var current = i == selected || hover == 10 + i;
 
       using var path = RoundedShape.Create(rect, corner);
-      var clipBefore = g.Clip;
+      using var clipBefore = g.Clip;
 
       g.SetClip(path, CombineMode.Intersect);
 

@@ -209,7 +209,7 @@ namespace QuaneRa
             RectangleF image = new(card.X, card.Y, card.Width, Ui.F(104));
             // The clip keeps the picture and scrim inside the rounded corners. It is restored
             // before the badge and text, which are drawn unclipped.
-            Region saved = g.Clip;
+            using Region saved = g.Clip;
             g.SetClip(shape, CombineMode.Intersect);
             // With no Picture delegate, or a null result, the card shows only its fill and the
             // scrim.

@@ -94,7 +94,7 @@ namespace QuaneRa
 
             // The banner and column fills are clipped to the rounded panel. The clip is restored
             // before the divider, badge and text are drawn.
-            Region saved = g.Clip;
+            using Region saved = g.Clip;
             g.SetClip(shape, CombineMode.Intersect);
 
             RectangleF image = new(ReaderLeft, p.Y, p.Right - ReaderLeft,

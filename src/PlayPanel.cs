@@ -394,7 +394,7 @@ internal sealed class PlayPanel : Layer
         if (width <= 0) return;
 
         var beam = new RectangleF(x, track.Y, width, track.Height);
-        var display = g.Clip;
+        using var display = g.Clip;
         // Confines the beam and its glow to the rounded track. The clip is restored before the
         // head, so the head can spill past the track.
         g.SetClip(path, CombineMode.Intersect);
@@ -452,7 +452,7 @@ internal sealed class PlayPanel : Layer
         if (box.Width <= 0) return;
         var on = IsEnabled(index);
         var isHover = hover == index && on;
-        var isPressed = pressed == index;
+        var isPressed = pressed == index && hover == index;
 
         var corner = Ui.F(14);
         var border = Math.Max(1f, Ui.F(1));
@@ -484,7 +484,7 @@ internal sealed class PlayPanel : Layer
             g.FillPath(rimBrush, outer);
 
         // Glyphs never reach the chrome: the content path is the aperture alone.
-        var display = g.Clip;
+        using var display = g.Clip;
         // Everything up to the restore stays inside the aperture, so fills can be plain
         // rectangles.
         g.SetClip(inner, CombineMode.Intersect);

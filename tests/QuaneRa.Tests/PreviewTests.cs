@@ -5,14 +5,17 @@ namespace QuaneRa.Tests;
 /// <summary>Runs the launcher through its own start, as a user runs `start.sh --preview`.</summary>
 public class PreviewTests
 {
-    [Fact]
-    public void PreviewRendersTheWindowAndPassesItsLayoutCheck()
+    [Theory]
+    [InlineData("news lg_polish", 1280, 720)]
+    // "--updated" may stand anywhere; the state after it is still read as the state.
+    [InlineData("--updated small", 960, 540)]
+    public void PreviewRendersTheWindowAndPassesItsLayoutCheck(string arguments, int width, int height)
     {
         string top = AppDomain.CurrentDomain.BaseDirectory;
         while (!File.Exists(Path.Combine(top, "stubs", "start.sh"))) top = Path.GetDirectoryName(top)!;
         string folder = Path.Combine(Path.GetTempPath(), "quanera-preview-" + Guid.NewGuid().ToString("N"));
         string png = Path.Combine(folder, "out.png");
-        var start = new ProcessStartInfo("bash", $"stubs/start.sh --preview \"{png}\" news lg_polish")
+        var start = new ProcessStartInfo("bash", $"stubs/start.sh --preview \"{png}\" {arguments}")
         {
             WorkingDirectory = top,
             UseShellExecute = false,
@@ -23,7 +26,7 @@ public class PreviewTests
         Assert.True(process.WaitForExit(180_000));
         Assert.False(File.Exists(png + ".error.txt"), File.Exists(png + ".error.txt") ? File.ReadAllText(png + ".error.txt") : "");
         Assert.Equal(0, process.ExitCode);
-        using (var image = Image.FromFile(png)) Assert.Equal(new Size(1280, 720), image.Size);
+        using (var image = Image.FromFile(png)) Assert.Equal(new Size(width, height), image.Size);
         Directory.Delete(folder, true);
     }
 }
