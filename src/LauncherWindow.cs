@@ -527,47 +527,47 @@ internal sealed class LauncherWindow : Form
         RoundedShape.Clip(this, Ui.F(16));
         int width = canvas.ClientSize.Width;
         int height = canvas.ClientSize.Height;
-        crest.SetBounds(bm(18), bm(6), bm(44), bm(44));
-        int x = bm(84);
+        crest.SetBounds(S(18), S(6), S(44), S(44));
+        int x = S(84);
         foreach (TabButton tab in new[] { homeTab, newsTab })
         {
-            tab.SetBounds(x, bm(11), tab.PreferredWidth, bm(34));
-            x += tab.Width + bm(4);
+            tab.SetBounds(x, S(11), tab.PreferredWidth, S(34));
+            x += tab.Width + S(4);
         }
-        tabRule.SetBounds(x + bm(2), bm(19), bm(4), bm(18));
-        x = tabRule.Right + bm(6);
+        tabRule.SetBounds(x + S(2), S(19), S(4), S(18));
+        x = tabRule.Right + S(6);
         foreach (TabButton external in new[] { discordTab, youtubeTab })
         {
-            external.SetBounds(x, bm(11), external.PreferredWidth, bm(34));
-            x += external.Width + bm(4);
+            external.SetBounds(x, S(11), external.PreferredWidth, S(34));
+            x += external.Width + S(4);
         }
-        close.SetBounds(width - bm(16) - bm(36), bm(10), bm(36), bm(36));
-        minimize.SetBounds(close.Left - bm(4) - bm(36), bm(10), bm(36), bm(36));
+        close.SetBounds(width - S(16) - S(36), S(10), S(36), S(36));
+        minimize.SetBounds(close.Left - S(4) - S(36), S(10), S(36), S(36));
 
         int padding = PlayPanel.GlowPad;
         int playHeight = PlayPanel.InnerHeightFor(play.Detail);
-        int playTop = height - bm(52) - playHeight;
-        play.SetBounds(width - bm(40) - bm(384) - padding, playTop - padding,
-            bm(384) + padding * 2, playHeight + padding * 2);
+        int playTop = height - S(52) - playHeight;
+        play.SetBounds(width - S(40) - S(384) - padding, playTop - padding,
+            S(384) + padding * 2, playHeight + padding * 2);
         Padding shadow = NewsCards.Pad;
         // The news cards take the width left of the 384 px play column and three 40 px gaps. At
         // scale 1 that is 1280 − 504 = 776.
-        int cardsWidth = width - bm(40) - bm(40) - bm(384) - bm(40);
+        int cardsWidth = width - S(40) - S(40) - S(384) - S(40);
         int cardsHeight = NewsCards.InnerHeight;
-        int cardsTop = height - bm(52) - cardsHeight;
-        cards.SetBounds(bm(40) - shadow.Left, cardsTop - shadow.Top,
+        int cardsTop = height - S(52) - cardsHeight;
+        cards.SetBounds(S(40) - shadow.Left, cardsTop - shadow.Top,
             cardsWidth + shadow.Horizontal, cardsHeight + shadow.Vertical);
 
-        int heroWidth = bm(470);
-        int heroTop = bm(74);
-        int heroLeft = width - bm(56) - heroWidth;
+        int heroWidth = S(470);
+        int heroTop = S(74);
+        int heroLeft = width - S(56) - heroWidth;
         // The hero stops 24 above the play panel. When it overlaps the cards horizontally, it also
         // stops 14 above them. At scale 1, its left edge 754 is inside the cards' right edge 816,
         // so both limits apply.
-        int blockBottom = Math.Min(playTop - bm(24), heroLeft < bm(40) + cardsWidth ? cardsTop - bm(14) : int.MaxValue);
+        int blockBottom = Math.Min(playTop - S(24), heroLeft < S(40) + cardsWidth ? cardsTop - S(14) : int.MaxValue);
         hero.Arrange(heroWidth, blockBottom - heroTop);
         hero.SetBounds(heroLeft, heroTop, heroWidth, Math.Max(1, hero.LinksTop));
-        int gap = bm(22);
+        int gap = S(22);
         int linksTop = hero.Top + hero.LinksTop;
         bool separate = heroWebsite.Visible;
         int linkWidth = (readMore.Visible ? readMore.PreferredWidth : 0)
@@ -580,19 +580,19 @@ internal sealed class LauncherWindow : Form
             Math.Min(heroWebsite.PreferredWidth, hero.Right - readMore.Right - gap)), hero.LinkHeight);
 
         int panelPad = NewsView.ShadowPad;
-        newsView.SetBounds(bm(40) - panelPad, bm(72) - panelPad,
-            cardsWidth + panelPad * 2, height - bm(72) - bm(52) + panelPad * 2);
+        newsView.SetBounds(S(40) - panelPad, S(72) - panelPad,
+            cardsWidth + panelPad * 2, height - S(72) - S(52) + panelPad * 2);
         newsView.Arrange();
 
         int mediaPad = MediaView.Pad;
-        int mediaHeight = Math.Max(bm(40), playTop - bm(16) - bm(72));
-        media.SetBounds(width - bm(40) - bm(384) - mediaPad, bm(72) - mediaPad,
-            bm(384) + mediaPad * 2, mediaHeight + mediaPad);
+        int mediaHeight = Math.Max(S(40), playTop - S(16) - S(72));
+        media.SetBounds(width - S(40) - S(384) - mediaPad, S(72) - mediaPad,
+            S(384) + mediaPad * 2, mediaHeight + mediaPad);
 
         int footer = language.PreferredWidth;
-        language.SetBounds(width - bm(20) - footer, height - bm(32) + bm(3), footer, bm(26));
-        version.SetBounds(bm(24), height - bm(32), Math.Max(1,
-            language.Left - bm(24) - bm(16)), bm(32));
+        language.SetBounds(width - S(20) - footer, height - S(32) + S(3), footer, S(26));
+        version.SetBounds(S(24), height - S(32), Math.Max(1,
+            language.Left - S(24) - S(16)), S(32));
 
         if (video.Playing) video.Place(media.ScreenBounds, Ui.F(8));
         canvas.Invalidate(true);
@@ -1318,5 +1318,5 @@ internal sealed class LauncherWindow : Form
         public UpdateProgress? Take() => Interlocked.Exchange(ref latest, null);
     }
 
-    internal static int bm(float v) => Ui.S(v);
+    internal static int S(float value) => Ui.S(value);
 }
