@@ -289,7 +289,7 @@ internal sealed class VideoPlayer : IDisposable
                 {
                     // The prefix also matches the bare page that Stop loads, so that reset stays
                     // inside the player instead of opening outside.
-                    if (e.Uri.StartsWith("https://player.telredor.example/index.html", StringComparison.Ordinal)) return;
+                    if (e.Uri.StartsWith("https://" + Host + "/index.html", StringComparison.Ordinal)) return;
                     e.Cancel = true;
                     openOutside(e.Uri);
                 };
@@ -309,7 +309,7 @@ internal sealed class VideoPlayer : IDisposable
             view.Visible = true;
             view.BringToFront();
             // The page mutes the player when asked to with m=1.
-            view.CoreWebView2.Navigate("https://player.telredor.example/index.html?v="
+            view.CoreWebView2.Navigate("https://" + Host + "/index.html?v="
                 + Uri.EscapeDataString(videoId) + (muted ? "&m=1" : ""));
         }
         catch (Exception ex)
@@ -340,7 +340,7 @@ internal sealed class VideoPlayer : IDisposable
         // Hidden first, so the view disappears even if the navigation below throws.
         view.Visible = false;
         // Drop the loaded player for a fresh one next open (no audio lingering after Close).
-        try { view.CoreWebView2?.Navigate("https://player.telredor.example/index.html"); }
+        try { view.CoreWebView2?.Navigate("https://" + Host + "/index.html"); }
         // The browser may already be unavailable.
         catch (Exception ex) when (ex is InvalidOperationException or COMException) { }
     }

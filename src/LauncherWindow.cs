@@ -118,7 +118,7 @@ internal sealed class LauncherWindow : Form
         StartPosition = FormStartPosition.CenterScreen;
         Font = Fonts.Grenze(10);
         Ui.SetScale(Dpi / 96f);
-        ClientSize = new Size(Ui.S(1280) + 2, Ui.S(720) + 2);
+        ClientSize = new Size(Ui.S(Ui.DesignWidth) + 2, Ui.S(Ui.DesignHeight) + 2);
 
         using (Stream iconStream = Resource("Telredor.ico"))
         using (System.Drawing.Icon original = new(iconStream, 64, 64)) Icon = (System.Drawing.Icon)original.Clone();
@@ -304,9 +304,9 @@ internal sealed class LauncherWindow : Form
         Rectangle work = Screen.FromControl(this).WorkingArea;
         float ratio = Dpi / 96f;
         float shrink = forcedShrink > 0 ? forcedShrink
-            : Math.Min(1, Math.Min((work.Width - 32f) / (1280 * ratio + 2), (work.Height - 32f) / (720 * ratio + 2)));
+            : Math.Min(1, Math.Min((work.Width - 32f) / (Ui.DesignWidth * ratio + 2), (work.Height - 32f) / (Ui.DesignHeight * ratio + 2)));
         Ui.SetScale(ratio * shrink);
-        ClientSize = new Size(Ui.S(1280), Ui.S(720));
+        ClientSize = new Size(Ui.S(Ui.DesignWidth), Ui.S(Ui.DesignHeight));
         // The origin is clamped to the work area so the title strip stays reachable even if the
         // window is larger than the screen.
         Location = new Point(work.Left + Math.Max(0, (work.Width - Width) / 2),
@@ -661,7 +661,7 @@ internal sealed class LauncherWindow : Form
         try
         {
             NewsResult result = await LauncherNews.LoadAsync(
-                new Uri("https://telredor.example/patcher/changelogs.json"), cachePath, lifetime.Token);
+                new Uri(FeedUrl + "changelogs.json"), cachePath, lifetime.Token);
             if (IsDisposed || lifetime.IsCancellationRequested) return;
             SetNews(result.Feed, result.FromCache ? "news_offline"
                 : result.Error is null ? "news_latest" : "news_unavailable");
