@@ -401,11 +401,11 @@ internal static class Draw
 		// 32×17 bitmap and comes back as 126×66.
 		var scale = Math.Max(2, (int)MathF.Round(blur / 2));
 		var reserve = blur * 1.6f;
-		var word = Math.Max(2, (int)MathF.Ceiling((box.Width + reserve * 2) / scale));
+		var wide = Math.Max(2, (int)MathF.Ceiling((box.Width + reserve * 2) / scale));
 		var tall = Math.Max(2, (int)MathF.Ceiling((box.Height + reserve * 2) / scale));
 		// Premultiplied alpha keeps transparent pixels from bleeding colour into the edge when
 		// resampled.
-		using var shape = new Bitmap(word, tall, PixelFormat.Format32bppPArgb);
+		using var shape = new Bitmap(wide, tall, PixelFormat.Format32bppPArgb);
 		using (var g = Graphics.FromImage(shape))
 		{
 			g.SmoothingMode = SmoothingMode.AntiAlias;
@@ -421,7 +421,7 @@ internal static class Draw
 		}
 		// Each resample (up 2×, down to half, up to full) softens the edge further. Intermediate
 		// bitmaps are disposed even when one step throws.
-		var oversampled = new Bitmap(Math.Max(2, word * 2), Math.Max(2, tall * 2), PixelFormat.Format32bppPArgb);
+		var oversampled = new Bitmap(Math.Max(2, wide * 2), Math.Max(2, tall * 2), PixelFormat.Format32bppPArgb);
 		try
 		{
 			using (var g = Graphics.FromImage(oversampled))
@@ -430,7 +430,7 @@ internal static class Draw
 				g.PixelOffsetMode = PixelOffsetMode.HighQuality;
 				g.DrawImage(shape, 0, 0, oversampled.Width, oversampled.Height);
 			}
-			var half = new Bitmap(Math.Max(2, word / 2), Math.Max(2, tall / 2), PixelFormat.Format32bppPArgb);
+			var half = new Bitmap(Math.Max(2, wide / 2), Math.Max(2, tall / 2), PixelFormat.Format32bppPArgb);
 			try
 			{
 				using (var g = Graphics.FromImage(half))

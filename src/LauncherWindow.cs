@@ -82,7 +82,7 @@ internal sealed class LauncherWindow : Form
     private string? installedVersion;
     private int article = -1;
     private long greatestDownloaded;
-    private List<MediaItem> Items = [];
+    private List<MediaItem> mediaItems = [];
 
     [DllImport("user32.dll", ExactSpelling = true)]
     private static extern bool ReleaseCapture();
@@ -621,7 +621,7 @@ internal sealed class LauncherWindow : Form
 
     private int MediaIndex(MediaItem item)
     {
-        for (int i = 0; i < media.Count; i++) if (ReferenceEquals(Items[i], item)) return i;
+        for (int i = 0; i < media.Count; i++) if (ReferenceEquals(mediaItems[i], item)) return i;
         return 0;
     }
 
@@ -700,8 +700,8 @@ internal sealed class LauncherWindow : Form
         hero.Date = hero.Category = newsView.Date = "";
         newsView.Banner = fallbackPictures[0];
         newsView.Link.Visible = false;
-        Items = [];
-        media.SetItems(Items);
+        mediaItems = [];
+        media.SetItems(mediaItems);
         ShowView(showingNews);
     }
 
@@ -730,13 +730,13 @@ internal sealed class LauncherWindow : Form
         newsView.Banner = pictures.Picture(entry, index);
         newsView.Link.Visible = entry.Url is not null;
         hints.SetToolTip(hero, entry.Title);
-        Items = [];
+        mediaItems = [];
         // The video, if any, always comes first in the media strip, followed by the pictures. The
         // caption is shown only when that first item is a video.
-        if (LauncherNews.YouTubeId(entry.Video) is { } id) Items.Add(new MediaItem(id, null));
-        foreach (string picture in entry.Images ?? []) Items.Add(new MediaItem(null, picture));
-        media.SetItems(Items);
-        media.Caption = Items.Count > 0 && Items[0].VideoId is not null ? entry.Title : "";
+        if (LauncherNews.YouTubeId(entry.Video) is { } id) mediaItems.Add(new MediaItem(id, null));
+        foreach (string picture in entry.Images ?? []) mediaItems.Add(new MediaItem(null, picture));
+        media.SetItems(mediaItems);
+        media.Caption = mediaItems.Count > 0 && mediaItems[0].VideoId is not null ? entry.Title : "";
         ShowView(showingNews);
     }
 

@@ -323,13 +323,13 @@ internal sealed class MediaView : Layer
          const float LinkEm = 0.16f;
          var linkFont = Ui.Font(13.0f);
          var area = Watch;
-         var linkBrush = hover == 1 ? Palette.GoldLit : Palette.Gold;
+         var linkColor = hover == 1 ? Palette.GoldLit : Palette.Gold;
 
-         Draw.Spaced(g, WatchText, linkFont, linkBrush, area.X, Draw.CentreTop(linkFont, 13f, CaptionY + Ui.F(9f)), LinkEm);
+         Draw.Spaced(g, WatchText, linkFont, linkColor, area.X, Draw.CentreTop(linkFont, 13f, CaptionY + Ui.F(9f)), LinkEm);
 
          if (hover == 1)
          {
-            using var underline = new Pen(linkBrush, pen);
+            using var underline = new Pen(linkColor, pen);
             var under = CaptionY + Ui.F(18.5f);
 
             g.DrawLine(underline, area.X, under, area.Right, under);
@@ -343,9 +343,9 @@ internal sealed class MediaView : Layer
       if (Focused && ShowFocusCues)
       {
          using var glow = new Pen(Draw.A(Palette.GoldLit, 0.8), pen) { DashStyle = DashStyle.Dot };
-         using var outline2 = RoundedShape.Create(RectangleF.Inflate(rect, -Ui.F(4f), -Ui.F(4f)), corner);
+         using var outline = RoundedShape.Create(RectangleF.Inflate(rect, -Ui.F(4f), -Ui.F(4f)), corner);
 
-         g.DrawPath(glow, outline2);
+         g.DrawPath(glow, outline);
       }
    }
 
@@ -429,9 +429,9 @@ internal sealed class MediaView : Layer
       {
          using var halo = new Pen(Draw.A(Palette.Gold, 0.45), pen);
          // The halo sits one pen width outside the border so the two don't overlap.
-         using var outline2 = RoundedShape.Create(RectangleF.Inflate(rect, pen, pen), corner + pen);
+         using var outline = RoundedShape.Create(RectangleF.Inflate(rect, pen, pen), corner + pen);
 
-         g.DrawPath(halo, outline2);
+         g.DrawPath(halo, outline);
       }
    }
 }

@@ -124,10 +124,10 @@ namespace QuaneRa
             using (LinearGradientBrush shadow = Draw.Vertical(mark,
                 (0, Color.FromArgb(150, 0, 0, 0)), (1, Color.Transparent)))
                 g.FillRectangle(shadow, mark);
-            using (SolidBrush readerMarks = new(Palette.GoldDeep))
-                g.FillRectangle(readerMarks, image.X, BannerBottom - line, image.Width, line);
-            using (SolidBrush readerBody = new(Color.Black))
-                g.FillRectangle(readerBody, image.X, BannerBottom, image.Width, line);
+            using (SolidBrush bannerRule = new(Palette.GoldDeep))
+                g.FillRectangle(bannerRule, image.X, BannerBottom - line, image.Width, line);
+            using (SolidBrush ruleShadow = new(Color.Black))
+                g.FillRectangle(ruleShadow, image.X, BannerBottom, image.Width, line);
             g.Clip = saved;
             using (SolidBrush marker = new(Draw.A(Palette.GoldDeep, 0.3)))
                 g.FillRectangle(marker, ReaderLeft - line, p.Y, line, p.Height);

@@ -341,10 +341,10 @@ internal sealed class PlayPanel : Layer
         var g = Draw.Prepare(e.Graphics);
         var inner = Inner;
 
-        var readyFont = Ui.Font(20);
-        Draw.ShadowText(g, Status, readyFont, Palette.White,
-            new RectangleF(inner.X, Draw.CentreTop(readyFont, 20, inner.Y + StatusHeight / 2), StatusWidth,
-                Draw.LineHeight(readyFont)), StringAlignment.Near, StringAlignment.Near, false, 0.8);
+        var statusFont = Ui.Font(20);
+        Draw.ShadowText(g, Status, statusFont, Palette.White,
+            new RectangleF(inner.X, Draw.CentreTop(statusFont, 20, inner.Y + StatusHeight / 2), StatusWidth,
+                Draw.LineHeight(statusFont)), StringAlignment.Near, StringAlignment.Near, false, 0.8);
         if (Installed.Length > 0)
         {
             var tag = Ui.Font(11);
@@ -415,8 +415,8 @@ internal sealed class PlayPanel : Layer
                     Draw.A(Palette.GoldLit, heat)],
                 Positions = [0, 0.7f, 1]
             } };
-        using (var path2 = RoundedShape.Create(beam, radius))
-            g.FillPath(fillBrush, path2);
+        using (var beamPath = RoundedShape.Create(beam, radius))
+            g.FillPath(fillBrush, beamPath);
 
         if (Bar == BarLook.Stripes)
         {
@@ -736,9 +736,9 @@ internal sealed class PlayPanel : Layer
         {
             var a = string.Join(' ', words.Take(i));
             var b = string.Join(' ', words.Skip(i));
-            var height = Math.Max(Draw.SpacedWidth(a, font, em), Draw.SpacedWidth(b, font, em));
+            var wider = Math.Max(Draw.SpacedWidth(a, font, em), Draw.SpacedWidth(b, font, em));
             // Keeps the split whose wider row is narrowest; strict < keeps the earliest on a tie.
-            if (height < worst) (worst, first, second) = (height, a, b);
+            if (wider < worst) (worst, first, second) = (wider, a, b);
         }
         // Each row is shortened on its own, so one over-long row does not cut the other.
         return [Draw.FitSpaced(first, font, em, width), Draw.FitSpaced(second, font, em, width)];
