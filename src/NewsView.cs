@@ -61,7 +61,6 @@ namespace QuaneRa
             Body.Font = Ui.Font(15);
             List.SetBounds((int)p.X + Ui.S(12), (int)p.Y + Ui.S(44), Ui.S(228),
                            Math.Max(1, (int)p.Height - Ui.S(56)));
-            Ui.Font(12);
             Font titleFont = Ui.Font(26);
             metaY = BannerBottom + Ui.F(26);
             titleY = metaY + Ui.F(12) + Ui.F(10);
