@@ -146,7 +146,7 @@ internal sealed class PlayPanel : Layer
 
     public RectangleF GearRect => new(Inner.Right - Ui.F(66), RowY, Ui.F(66), Ui.F(66));
     /// <summary>
-    /// When hidden this is Empty; ButtonAt and PaintHex skip any box of zero width.
+    /// When hidden this is Empty; ButtonAt and PaintButton skip any box of zero width.
     /// </summary>
     public RectangleF AltRect => AltVisible ? new RectangleF(GearRect.X - Ui.F(10) - Ui.F(132), RowY, Ui.F(132), Ui.F(66)) : RectangleF.Empty;
     /// <summary>
@@ -229,7 +229,7 @@ internal sealed class PlayPanel : Layer
         base.OnMouseMove(e);
         var index = ButtonAt(e.Location);
         Cursor = index >= 0 && IsEnabled(index) ? Cursors.Hand : Cursors.Default;
-        // Hover records disabled buttons too, and HoverChanged still fires for them. PaintHex
+        // Hover records disabled buttons too, and HoverChanged still fires for them. PaintButton
         // shows hover only on enabled ones.
         if (index != hover)
         {
@@ -357,9 +357,9 @@ internal sealed class PlayPanel : Layer
 
         PaintTrack(g);
 
-        PaintHex(g, PrimaryRect, 0);
-        if (AltVisible) PaintHex(g, AltRect, 1);
-        PaintHex(g, GearRect, 2);
+        PaintButton(g, PrimaryRect, 0);
+        if (AltVisible) PaintButton(g, AltRect, 1);
+        PaintButton(g, GearRect, 2);
     }
 
     private void PaintTrack(Graphics g)
@@ -447,7 +447,7 @@ internal sealed class PlayPanel : Layer
         }
     }
 
-    private void PaintHex(Graphics g, RectangleF box, int index)
+    private void PaintButton(Graphics g, RectangleF box, int index)
     {
         if (box.Width <= 0) return;
         var on = IsEnabled(index);
@@ -749,8 +749,8 @@ internal sealed class PlayPanel : Layer
     public bool AltFits(string text)
     {
         // 108 is the alt button's width less its aperture inset and the paint's side padding: 132
-        // − 2 × 2 − 20. It has to move with AltRect's width and the padding in PaintHex. The
-        // upper-casing matches PaintHex, so the split measured is the one drawn.
+        // − 2 × 2 − 20. It has to move with AltRect's width and the padding in PaintButton. The
+        // upper-casing matches PaintButton, so the split measured is the one drawn.
         var lines = SplitTwo(text.ToUpper(LauncherText.Culture), Ui.Font(13), 0.14f, Ui.F(108));
         // A row counts as cut when it ends in '…'.
         return lines.All(l => !l.EndsWith('…'));
