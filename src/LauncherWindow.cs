@@ -589,10 +589,10 @@ internal sealed class LauncherWindow : Form
         media.SetBounds(width - S(40) - S(384) - mediaPad, S(72) - mediaPad,
             S(384) + mediaPad * 2, mediaHeight + mediaPad);
 
-        int footer = language.PreferredWidth;
-        language.SetBounds(width - S(20) - footer, height - S(32) + S(3), footer, S(26));
-        version.SetBounds(S(24), height - S(32), Math.Max(1,
-            language.Left - S(24) - S(16)), S(32));
+        int languageWidth = language.PreferredWidth;
+        language.SetBounds(width - S(20) - languageWidth, height - S(LauncherCanvas.FooterHeight) + S(3), languageWidth, S(26));
+        version.SetBounds(S(24), height - S(LauncherCanvas.FooterHeight), Math.Max(1,
+            language.Left - S(24) - S(16)), S(LauncherCanvas.FooterHeight));
 
         if (video.Playing) video.Place(media.ScreenBounds, Ui.F(8));
         canvas.Invalidate(true);
@@ -1242,7 +1242,7 @@ internal sealed class LauncherWindow : Form
         Rectangle cardsBox = Inner(cards, NewsCards.Pad);
         Rectangle panelBox = Inner(newsView, new Padding(shadow));
         Rectangle mediaBox = Inner(media, new Padding(MediaView.Pad));
-        int footer = canvas.Height - Ui.S(32);
+        int footer = canvas.Height - Ui.S(LauncherCanvas.FooterHeight);
         Check(youtubeTab.Right < minimize.Left - Ui.S(8), "tabs reach the window buttons");
         Check(hero.Bottom <= playBox.Top - Ui.S(8), "hero reaches the play panel");
         Check(readMore.Bottom <= playBox.Top - Ui.S(8), "hero links reach the play panel");
