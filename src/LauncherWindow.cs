@@ -463,8 +463,7 @@ internal sealed class LauncherWindow : Form
 
     private void ShowGearMenu()
     {
-        RectangleF gear = play.GearRect;
-        gearMenu.Show(play, gear,
+        gearMenu.Show(play, play.GearRect,
         [
             new GearMenu.Item(LauncherText.T("btn_repair"), LauncherText.T("repair_tip"), repairEnabled,
                 async () => await RunUpdate(true, false)),
@@ -1070,8 +1069,7 @@ internal sealed class LauncherWindow : Form
         string state = previewState;
         // The folder is made first, so a failure below can still write its .error.txt beside it.
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(previewPath!))!);
-        if (state == "small") FitToScreen(0.75f);
-        else if (state == "compact") FitToScreen(0.75f);
+        if (state is "small" or "compact") FitToScreen(0.75f);
         using Stream changelog = Resource("changelogs.json");
         using var bundled = new MemoryStream();
         changelog.CopyTo(bundled);
@@ -1236,11 +1234,9 @@ internal sealed class LauncherWindow : Form
         {
             if (width > room) problems.Add($"cut: {what} ({width:0} > {room:0})");
         }
-        int glow = PlayPanel.GlowPad;
-        int shadow = NewsView.ShadowPad;
-        Rectangle playBox = Inner(play, new Padding(glow));
+        Rectangle playBox = Inner(play, new Padding(PlayPanel.GlowPad));
         Rectangle cardsBox = Inner(cards, NewsCards.Pad);
-        Rectangle panelBox = Inner(newsView, new Padding(shadow));
+        Rectangle panelBox = Inner(newsView, new Padding(NewsView.ShadowPad));
         Rectangle mediaBox = Inner(media, new Padding(MediaView.Pad));
         int footer = canvas.Height - Ui.S(LauncherCanvas.FooterHeight);
         Check(youtubeTab.Right < minimize.Left - Ui.S(8), "tabs reach the window buttons");
